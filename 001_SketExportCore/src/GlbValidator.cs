@@ -377,7 +377,7 @@ public static class GlbValidator
                 float v = BinaryPrimitives.ReadSingleLittleEndian(d.AsSpan(off + 4 * k, 4));
                 // Non-finite values are left out of the bounds, and any is set only by finite
                 // values, so the bounds never hold NaN.
-                if (!float.IsFinite(v)) { nonFinite++; continue; }
+                if (float.IsNaN(v) || float.IsInfinity(v)) { nonFinite++; continue; }
                 if (v < mn[k]) mn[k] = v;
                 if (v > mx[k]) mx[k] = v;
                 any = true;
