@@ -109,6 +109,26 @@ internal sealed class MainForm : Form
         foreach (var e in r.Errors) Log("Erreur : " + e);
         foreach (var w in r.Warnings) Log("Avertissement : " + w);
         Log(r.Errors.Count == 0 ? "GLB valide." : $"GLB invalide : {r.Errors.Count} erreur(s).");
+        if (r.Errors.Count == 0 && MessageBox.Show(this, "Ouvrir ce GLB dans Babylon.js Sandbox ?", "SketExport",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            OpenInSandbox(dialog.FileName);
+    }
+
+    private void OpenInSandbox(string glb)
+    {
+        if (!BabylonViewer.IsInstalled)
+        {
+            if (MessageBox.Show(this, BabylonViewer.InstallHelp, "Babylon.js Sandbox", MessageBoxButtons.YesNo,
+                    MessageBoxIcon.Information) == DialogResult.Yes)
+                BabylonViewer.OpenInstallPage();
+        }
+        else if (BabylonViewer.TryOpen(glb, out string error))
+            Log("Ouvert dans Babylon.js Sandbox : " + glb);
+        else
+        {
+            Log("Ouverture impossible dans Babylon.js Sandbox : " + error);
+            MessageBox.Show(this, error, "Babylon.js Sandbox", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 
     private void Export()
