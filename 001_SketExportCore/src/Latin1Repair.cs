@@ -58,16 +58,17 @@ public static class Latin1Repair
         string text;
         try { text = StrictUtf8.GetString(data); }
         catch (DecoderFallbackException) { return new(RepairConfidence.None, null, "contenu non UTF-8 : pas de double encodage"); }
-        if (data.All(b => b < 0x80))
+        // Every non-ASCII UTF-8 sequence is shorter in chars than in bytes.
+        if (text.Length == data.Length)
             return new(RepairConfidence.None, null, "contenu ASCII pur : rien d'altéré");
 
         var bytes = new byte[text.Length];
         for (int i = 0; i < text.Length; i++)
         {
             char c = text[i];
-            int high = Cp1252High.IndexOf(c);
+            int high;
             if (c <= 0xFF) bytes[i] = (byte)c;
-            else if (high >= 0) bytes[i] = (byte)(0x80 + high);
+            else if ((high = Cp1252High.IndexOf(c)) >= 0) bytes[i] = (byte)(0x80 + high);
             else return new(RepairConfidence.None, null, $"caractère U+{(int)c:X4} sans octet Latin-1/Windows-1252 : pas de double encodage");
         }
 
