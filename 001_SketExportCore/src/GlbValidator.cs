@@ -222,7 +222,7 @@ public static class GlbValidator
                     long off = Long(views[bvi], "byteOffset"), len = Long(views[bvi], "byteLength");
                     // At least 8 bytes are required before the signature is looked at, and at most
                     // the first 16 are passed on.
-                    if (binOff < 0 || off + len > binLen || len < 8)
+                    if (binOff < 0 || off < 0 || off + len > binLen || len < 8)
                         report.Errors.Add($"image {name} : données hors plage ou trop courtes.");
                     else
                     {
@@ -317,6 +317,7 @@ public static class GlbValidator
         long off = Long(a, "byteOffset");
         long stride = Long(views[vi], "byteStride");
         if (stride == 0) stride = (long)comp * ncomp;
+        if (off < 0 || stride < 0) { r.Errors.Add($"accessor {i} : byteOffset {off} ou byteStride {stride} négatif."); return; }
         // The last element needs only its own size, not a full stride. Example: 4 VEC3 floats with
         // stride 16 need off + 3*16 + 12 = off + 60 bytes.
         long need = count == 0 ? 0 : off + (count - 1) * stride + (long)comp * ncomp;
@@ -345,6 +346,8 @@ public static class GlbValidator
         if (cs == 0 || nc == 0) return false;
         stride = Long(views[vi], "byteStride");
         if (stride == 0) stride = (long)cs * nc;
+        // A negative offset or stride would read before the BIN chunk.
+        if (stride < 0 || Long(views[vi], "byteOffset") < 0 || Long(a, "byteOffset") < 0) return false;
         start = binOff + Long(views[vi], "byteOffset") + Long(a, "byteOffset");
         // The bound is against the BIN chunk as a whole, not the view, so each read in the callers
         // stays inside the array.

@@ -258,9 +258,9 @@ public sealed class WorkspaceImporter
         foreach (var n in ModelNames)
         {
             int count = Files.Count(f => string.Equals(f.Name, n, StringComparison.OrdinalIgnoreCase));
-            // Skips the warning when the last message is already a duplicate warning, which limits
-            // repeats of the same line.
-            if (count > 1 && Messages.LastOrDefault()?.StartsWith("Plusieurs") != true)
+            // Skips the warning when the duplicate warnings at the end of the messages already hold
+            // one for this name, which limits repeats of the same line.
+            if (count > 1 && !Enumerable.Reverse(Messages).TakeWhile(x => x.StartsWith("Plusieurs")).Any(x => x.StartsWith($"Plusieurs fichiers « {n} »")))
                 Say($"Plusieurs fichiers « {n} » ({count}) ont été importés : ils proviennent peut-être de modèles différents. Importez un seul modèle à la fois.");
         }
     }

@@ -8,7 +8,7 @@ public class GlbValidatorTests
     private static readonly byte[] PngHead = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52 };
 
     /// <summary>One textured triangle: 3 VEC3 float positions, 3 ushort indices, one embedded image.</summary>
-    internal static byte[] Triangle(ushort lastIndex = 2, byte[]? image = null)
+    internal static byte[] Triangle(ushort lastIndex = 2, byte[]? image = null, Func<string, string>? edit = null)
     {
         image ??= PngHead;
         var bin = new List<byte>();
@@ -23,7 +23,7 @@ public class GlbValidatorTests
             "\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":0},\"indices\":1,\"material\":0}]}]," +
             "\"materials\":[{\"pbrMetallicRoughness\":{\"baseColorTexture\":{\"index\":0}}}]," +
             "\"textures\":[{\"source\":0}],\"images\":[{\"bufferView\":2,\"mimeType\":\"image/png\"}]}";
-        var js = new List<byte>(Encoding.UTF8.GetBytes(json));
+        var js = new List<byte>(Encoding.UTF8.GetBytes(edit?.Invoke(json) ?? json));
         while (js.Count % 4 != 0) js.Add((byte)' ');
         while (bin.Count % 4 != 0) bin.Add(0);
         var glb = new List<byte>();
@@ -67,5 +67,10 @@ public class GlbValidatorTests
         var noSignature = GlbValidator.Validate(Triangle(image: new byte[16]));
         Assert.Contains("signature PNG/JPEG/WebP absente", Assert.Single(noSignature.Errors));
         Assert.Equal(0, noSignature.ImagesValid);
+
+        // A negative offset or stride in an accessor, its view or an image's view is reported, not read.
+        foreach (var (from, to) in new[] { ("\"componentType\":5123", "\"byteOffset\":-1000,\"componentType\":5123"),
+            ("\"byteLength\":36}", "\"byteLength\":36,\"byteStride\":-1000}"), ("\"byteOffset\":36", "\"byteOffset\":-1000"), ("\"byteOffset\":44", "\"byteOffset\":-100000") })
+            Assert.NotEmpty(GlbValidator.Validate(Triangle(edit: json => json.Replace(from, to))).Errors);
     }
 }
